@@ -5,7 +5,6 @@ using System.Text;
 using YoutubeExplode;
 using YoutubeExplode.Videos;
 using YoutubeExplode.Exceptions;
-using Tesses.WebServer.Utilities;
 
 namespace TYTDLite
 {
