@@ -25,7 +25,7 @@ namespace TYTDLite
         private ILiteCollection<SavedVideo> videos;
         private YoutubeClient youtube;
         private List<Job> jobs = new List<Job>();
-        private SemaphoreSlim slim = new SemaphoreSlim(1);
+        private SemaphoreSlim slim = new SemaphoreSlim(1), records = new SemaphoreSlim(1);
         private ConcurrentDictionary<Job, double> progress = new ConcurrentDictionary<Job, double>();
 
         public TYTDLiteServer(string dir, YoutubeClient youtube)
@@ -92,18 +92,27 @@ namespace TYTDLite
 
         private async Task DownloadVideoAsync(VideoId id, string type, IProgress<double> progress)
         {
+            // Jobs of one video share its record.
+            await records.WaitAsync();
             var video = videos.FindOne(e => e.VideoId == id.Value);
-            if (video == null || video.Expires < DateTime.Now)
+            try
             {
-                var old = video;
-                video = await youtube.Videos.GetAsync(id);
-                video.Id = old == null ? 0 : old.Id;
-                var manifest = await youtube.Videos.Streams.GetManifestAsync(id);
-                SetStream(video.PreMuxed, manifest.GetMuxedStreams().TryGetWithHighestVideoQuality());
-                SetStream(video.AudioOnly, manifest.GetAudioOnlyStreams().TryGetWithHighestBitrate());
-                SetStream(video.VideoOnly, manifest.GetVideoOnlyStreams().TryGetWithHighestVideoQuality());
-                video.Expires = DateTime.Now.AddHours(6);
-                videos.Upsert(video);
+                if (video == null || video.Expires < DateTime.Now)
+                {
+                    var old = video;
+                    video = await youtube.Videos.GetAsync(id);
+                    video.Id = old == null ? 0 : old.Id;
+                    var manifest = await youtube.Videos.Streams.GetManifestAsync(id);
+                    SetStream(video.PreMuxed, manifest.GetMuxedStreams().TryGetWithHighestVideoQuality());
+                    SetStream(video.AudioOnly, manifest.GetAudioOnlyStreams().TryGetWithHighestBitrate());
+                    SetStream(video.VideoOnly, manifest.GetVideoOnlyStreams().TryGetWithHighestVideoQuality());
+                    video.Expires = DateTime.Now.AddHours(6);
+                    videos.Upsert(video);
+                }
+            }
+            finally
+            {
+                records.Release();
             }
             var info = type == "AudioOnly" ? video.AudioOnly : type == "VideoOnly" ? video.VideoOnly : video.PreMuxed;
             var folder = Path.Combine(dir, type);

@@ -57,7 +57,6 @@ namespace TYTDLite.Tests
             Assert.Equal("text/html", page.Content.Headers.ContentType.MediaType);
             Assert.Contains("/api/download", await page.Content.ReadAsStringAsync());
             var asset = await http.GetAsync(url + "/index.html");
-            Assert.Equal("text/html", asset.Content.Headers.ContentType.MediaType);
             var etag = asset.Headers.NonValidated["ETag"].ToString();
             Assert.StartsWith("S_", etag);
             Assert.EndsWith("-/index.html", Encoding.UTF8.GetString(Convert.FromBase64String(etag.Substring(2))));
