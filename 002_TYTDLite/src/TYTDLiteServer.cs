@@ -94,9 +94,10 @@ namespace TYTDLite
         {
             // Jobs of one video share its record.
             await records.WaitAsync();
-            var video = videos.FindOne(e => e.VideoId == id.Value);
+            SavedVideo video;
             try
             {
+                video = videos.FindOne(e => e.VideoId == id.Value);
                 if (video == null || video.Expires < DateTime.Now)
                 {
                     var old = video;
