@@ -30,7 +30,7 @@ namespace TYTDLite
         private static Assembly asm = typeof(AssetProvider).Assembly;
         internal static DateTime GetBuildDate()
         {
-            var att = System.Reflection.CustomAttributeExtensions.GetCustomAttribute<BuildDateAttribute>(asm);
+            var att = asm.GetCustomAttribute<BuildDateAttribute>();
             if (att == null)
             {
                 // With no BuildDate attribute on the assembly, the date is DateTime.MinValue, and
@@ -97,9 +97,9 @@ namespace TYTDLite
             // A missing resource gives a null stream, and StreamReader then throws here rather
             // than returning text.
             using (var s = OpenRead(path))
-            using (var ms = new StreamReader(s))
+            using (var reader = new StreamReader(s))
             {
-                return await ms.ReadToEndAsync();
+                return await reader.ReadToEndAsync();
             }
         }
         /// <summary>
@@ -108,9 +108,9 @@ namespace TYTDLite
         public static string ReadAllText(string path)
         {
             using (var s = OpenRead(path))
-            using (var ms = new StreamReader(s))
+            using (var reader = new StreamReader(s))
             {
-                return ms.ReadToEnd();
+                return reader.ReadToEnd();
             }
         }
     }
